@@ -68,7 +68,7 @@ namespace peldavik.windows.dzfp.BWDBReader
             return IntLen;
         }
 
-        private static unsafe void PPCharToStrVec(IntPtr intPtrResult, string[] strResult)
+        internal static unsafe void PPCharToStrVec(IntPtr intPtrResult, string[] strResult)
         {
             unsafe
             {
