@@ -7,6 +7,10 @@ if ! command -v mono >/dev/null; then
   apt-get update
   DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete
 fi
+case "$(uname)" in
+  MINGW*|MSYS*|CYGWIN*) ;;  # Windows: the tax device's own DLLs
+  *) gcc -shared -fPIC -O2 -o stubs/taxdevice/libtaxdevice.so stubs/taxdevice/taxdevice.c ;;
+esac
 dotnet build EnterpriseApplications.sln
 if [ "${1:-}" = test ]; then
   MONO_IOMAP=all dotnet test EnterpriseApplications.sln --no-build

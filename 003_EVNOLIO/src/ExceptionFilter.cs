@@ -95,14 +95,18 @@ namespace EVNOLIO
         }
 
         /// <summary>
-        /// Always throws, as a NeedRestartException on a match or otherwise the original exception.
-        /// Reinvoice messages are loaded but not checked here.
+        /// Always throws: a NeedRestartException on a restart match, else a NeedReinvoiceException
+        /// on a reinvoice match, otherwise the original exception.
         /// </summary>
         internal void Filter(Exception ex)
         {
             if (isNeedRestartException(ex))
             {
                 throw new NeedRestartException(ex.Message);
+            }
+            else if (isNeedReinvoiceException(ex))
+            {
+                throw new NeedReinvoiceException(ex.Message);
             }
             else
             {
