@@ -35,6 +35,11 @@ namespace peldavik.windows.dzfp.BillingAssistant
         /// </summary>
         public const int WM_APP = 37138;
 
+        /// <summary>
+        /// Title of the main window, by which SendMessageToExistYYInvoice finds the running copy.
+        /// </summary>
+        public const string MainWindowTitle = "用友开票助手";
+
         [DllImport("user32.dll")]
         private static extern IntPtr PostMessage(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam);
 
@@ -138,7 +143,7 @@ namespace peldavik.windows.dzfp.BillingAssistant
         //向已经存在的开票助手发送消息  窗体存在不管是否被影藏 都可以接收到消息
         public void SendMessageToExistYYInvoice()
         {
-            IntPtr HWND_BROADCAST = FindWindow(null, Encoding.Unicode.GetBytes("用友开票助手"));
+            IntPtr HWND_BROADCAST = FindWindow(null, Encoding.Unicode.GetBytes(MainWindowTitle));
             if (HWND_BROADCAST == IntPtr.Zero)
             {
                 Trace.WriteLine("未能找到旧助手窗体句柄");

@@ -1,4 +1,3 @@
-using Hardcodet.Wpf.TaskbarNotification;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using Microsoft.Win32;
@@ -43,7 +42,7 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views
         {
             try
             {
-                mu = new Mutex(true, "IsCalleVoWindowExisted");
+                mu = new Mutex(true, "IsYYInvoiceWindowExisted");
             }
             catch (Exception ex)
             {

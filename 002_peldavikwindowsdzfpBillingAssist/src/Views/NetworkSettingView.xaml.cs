@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using peldavik.windows.dzfp.Contract.Models;
 using peldavik.windows.dzfp.Common.Helpers;
-using peldavik.windows.dzfp.Common.Utils;
 using Microsoft.Win32;
 using System.Reflection;
 using System.Diagnostics;
