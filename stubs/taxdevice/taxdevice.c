@@ -340,12 +340,10 @@ int OperateDisk(const char *xml, char *retXml)
 }
 
 /* ---- yyskpc.dll: UTF-16 reply, valid until the next call ---- */
-static int verify_flag;
 static char *wide;
 
 int SetVerifyFlagX(int flag)
 {
-    verify_flag = flag;
     return 0;
 }
 
