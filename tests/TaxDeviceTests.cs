@@ -112,16 +112,17 @@ public class TaxDeviceTests
     }
 
     [Fact]
-    public void UploadRealTimeMarksTheConfirmedInvoiceUploaded()
+    public void UploadRealTimeMarksEveryConfirmedInvoiceUploaded()
     {
         string dir = Path.Combine(Path.GetTempPath(), "evnolio-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\Microsoft\Cryptography\Defaults\Provider\NISEC CSP V1.0", "Image Path", Path.Combine(dir, "NISEC_CSP.dll"));
         YYTaxDevice.Upload(Nsrsbh, Skpbh, Skpkl, Cert, "127.0.0.1", "8001", Dzfp);
-        Fpxx fpxx = Issue();
+        Fpxx first = Issue(), second = Issue();
 
-        Assert.Equal(1, YYTaxDevice.UploadRealTime(Nsrsbh, Skpbh, Skpkl, Cert, Dzfp, "5", "0", dir, "127.0.0.1", 8002, "/upload"));
-        Assert.Equal("1", YYTaxDevice.Query(Nsrsbh, Skpbh, Skpkl, Cert, Dzfp, fpxx.fpdm, fpxx.fphm).scbz);
+        Assert.Equal(2, YYTaxDevice.UploadRealTime(Nsrsbh, Skpbh, Skpkl, Cert, Dzfp, "5", "0", dir, "127.0.0.1", 8002, "/upload"));
+        Assert.Equal("1", YYTaxDevice.Query(Nsrsbh, Skpbh, Skpkl, Cert, Dzfp, first.fpdm, first.fphm).scbz);
+        Assert.Equal("1", YYTaxDevice.Query(Nsrsbh, Skpbh, Skpkl, Cert, Dzfp, second.fpdm, second.fphm).scbz);
         Assert.Equal(0, YYTaxDevice.UploadRealTime(Nsrsbh, Skpbh, Skpkl, Cert, Dzfp, "5", "0", dir, "127.0.0.1", 8002, "/upload"));
         Assert.Contains("ZssLd.IsServerCanConnectEx returns:1", File.ReadAllText("log/upload.txt"));
 
@@ -129,6 +130,23 @@ public class TaxDeviceTests
         var ex = Assert.Throws<Exception>(() => YYTaxDevice.UploadRealTime(Nsrsbh, Skpbh, Skpkl, "000000", Dzfp, "5", "0", dir, "127.0.0.1", 8002, "/upload"));
         Assert.Equal("证书口令错误", ex.Message);
         Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void RedInvoiceShowsOnTheBlueOne()
+    {
+        Fpxx blue = NewInvoice("书柜", "1", "500", "13%", "500.00", "65.00");
+        blue.fplxdm = "004";
+        YYTaxDevice.Invoice(blue);
+        Assert.Equal("0.00", YYTaxDevice.Query(Nsrsbh, Skpbh, Skpkl, Cert, "004", blue.fpdm, blue.fphm).ykfsje);
+
+        Fpxx red = NewInvoice("书柜", "-1", "200", "13%", "-200.00", "-26.00");
+        red.fplxdm = "004";
+        red.kplx = "1";
+        red.blueFpdm = blue.fpdm;
+        red.blueFphm = blue.fphm;
+        YYTaxDevice.Invoice(red);
+        Assert.Equal("200.00", YYTaxDevice.Query(Nsrsbh, Skpbh, Skpkl, Cert, "004", blue.fpdm, blue.fphm).ykfsje);
     }
 
     [Fact]

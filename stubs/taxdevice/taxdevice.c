@@ -32,6 +32,7 @@ static Roll rolls[] = {
 typedef struct {
     char fplxdm[4], fpdm[16], fphm[9], kprq[15], zfrq[15], zfr[64], skm[65], jym[21], qmz[17];
     int voided, uploaded;
+    double red; /* the amounts of the red invoices issued against this one, positive */
     char *fields; /* the FPKJ request's input, passwords left out */
 } Invoice;
 static Invoice invoices[MAX_INVOICES];
@@ -119,12 +120,10 @@ static Invoice *find(const char *fpdm, const char *fphm)
     return NULL;
 }
 
-/* The tax server's confirmation of one invoice: its code, number and a seal over both. */
-static void confirmation(const Invoice *inv, char *out, size_t size)
+/* The tax server's confirmation of the invoices in list ("fpdm,fphm;fpdm,fphm..."): the list and a seal over it. */
+static void confirmation(const char *list, Buf *out)
 {
-    char text[32];
-    snprintf(text, sizeof text, "%s,%s", inv->fpdm, inv->fphm);
-    snprintf(out, size, "%s,%016llx", text, hash(text, 14695981039346656037ULL));
+    put(out, "%s,%016llx", list, hash(list, 14695981039346656037ULL));
 }
 
 /* Copies s without the elements named in drop. */
@@ -199,6 +198,13 @@ static const char *operate(const char *id, const char *in, int realtime, Buf *ou
         sprintf(inv->qmz, "%016llx", hash(inv->skm, h));
         const char *secrets[] = {"skpkl", "keypwd", NULL};
         inv->fields = without(in, secrets);
+        char yfpdm[32], yfphm[16], hjje[32];
+        field(in, "yfpdm", yfpdm, sizeof yfpdm);
+        field(in, "yfphm", yfphm, sizeof yfphm);
+        field(in, "hjje", hjje, sizeof hjje);
+        Invoice *blue = find(yfpdm, yfphm);
+        if (field(in, "kplx", v, sizeof v) && strcmp(v, "1") == 0 && blue)
+            blue->red -= atof(hjje);
         put(out, "<fplxdm>%s</fplxdm><fpdm>%s</fpdm><fphm>%s</fphm><kprq>%s</kprq><skm>%s</skm><jym>%s</jym>",
             fplxdm, inv->fpdm, inv->fphm, inv->kprq, inv->skm, inv->jym);
     } else if (strcmp(id, "FPCX") == 0) {
@@ -214,9 +220,9 @@ static const char *operate(const char *id, const char *in, int realtime, Buf *ou
             FAIL("0000000A", "发票不存在");
         put(out, "<fpxx count=\"1\"><group xh=\"1\">%s<fpdm>%s</fpdm><fphm>%s</fphm><fpzt>%d</fpzt>"
                  "<scbz>%d</scbz><kprq>%.8s</kprq><kpsj>%s</kpsj><skpbh>%s</skpbh><skm>%s</skm><jym>%s</jym>"
-                 "<zfrq>%s</zfrq><zfr>%s</zfr><qmz>%s</qmz><ykfsje>0.00</ykfsje></group></fpxx>",
+                 "<zfrq>%s</zfrq><zfr>%s</zfr><qmz>%s</qmz><ykfsje>%.2f</ykfsje></group></fpxx>",
             inv->fields, inv->fpdm, inv->fphm, inv->voided, inv->uploaded, inv->kprq, inv->kprq + 8,
-            SKPBH, inv->skm, inv->jym, inv->zfrq, inv->zfr, inv->qmz);
+            SKPBH, inv->skm, inv->jym, inv->zfrq, inv->zfr, inv->qmz, inv->red);
     } else if (strcmp(id, "FPZF") == 0 || strcmp(id, "FPDY") == 0) {
         Invoice *inv = find(fpdm, fphm);
         if (!inv || strcmp(inv->fplxdm, fplxdm) != 0)
@@ -261,20 +267,27 @@ static const char *operate(const char *id, const char *in, int realtime, Buf *ou
         put(out, "<fpjgzs>%d</fpjgzs>", results_waiting);
         results_waiting = 0;
     } else if (strcmp(id, "FPGX") == 0) {
-        char scqrbw[128], expected[128];
+        static char scqrbw[MAX_INVOICES * 32];
         field(in, "scqrbw", scqrbw, sizeof scqrbw);
-        char *comma = strchr(scqrbw, ',');
-        Invoice *inv = NULL;
-        if (comma && sscanf(comma + 1, "%15[^,]", fphm) == 1) {
+        char *comma = strrchr(scqrbw, ',');
+        Buf expected = {0};
+        if (comma) {
             *comma = 0;
-            inv = find(scqrbw, fphm);
+            confirmation(scqrbw, &expected);
             *comma = ',';
         }
-        if (inv)
-            confirmation(inv, expected, sizeof expected);
-        if (!inv || strcmp(expected, scqrbw) != 0)
+        int valid = comma && strcmp(expected.s, scqrbw) == 0, count = 0;
+        free(expected.s);
+        Invoice *named[MAX_INVOICES];
+        if (valid)
+            *comma = 0;
+        for (char *item = valid ? strtok(scqrbw, ";") : NULL; item && valid; item = strtok(NULL, ";"))
+            valid = count < MAX_INVOICES && sscanf(item, "%31[^,],%15s", fpdm, fphm) == 2 &&
+                    (named[count++] = find(fpdm, fphm)) != NULL;
+        if (!valid)
             FAIL("0000000A", "上传确认报文无效");
-        inv->uploaded = 1;
+        while (count)
+            named[--count]->uploaded = 1;
     } else if (strcmp(id, "YBJSZ") == 0) {
         field(in, "left", roll->left, sizeof roll->left);
         field(in, "top", roll->top, sizeof roll->top);
@@ -385,7 +398,7 @@ int IsServerCanConnectEx(const char *ip, int port, const char *path, int *errCod
 }
 
 /* Reads the upload request (header "nsrsbh,skpbh", then ";fplxdm,fpdm,fphm,voided" per invoice) and
- * writes the tax server's reply: one group per invoice with its type and confirmation. */
+ * writes the tax server's reply: one group with the type and one confirmation of every invoice named. */
 int PostFileToSSLAndSaveFileEx(const char *ip, int port, const char *path, const char *insslPath,
                                const char *outsslPath, int *errCode, char *errmsg, int i1, int i2)
 {
@@ -404,17 +417,17 @@ int PostFileToSSLAndSaveFileEx(const char *ip, int port, const char *path, const
     }
     Buf out = {0};
     put(&out, "<?xml version=\"1.0\" encoding=\"utf-8\"?><business><body skph=\"%s\" nsrsbh=\"%s\">", skpbh, nsrsbh);
-    int xh = 0;
-    for (char *p = strchr(request, ';'); p; p = strchr(p + 1, ';')) {
-        Invoice inv;
-        if (sscanf(p + 1, "%3[^,],%15[^,],%8[^,]", inv.fplxdm, inv.fpdm, inv.fphm) != 3)
-            continue;
-        char mxjgmw[128];
-        confirmation(&inv, mxjgmw, sizeof mxjgmw);
-        put(&out, "<group xh=\"%d\"><data name=\"fplx_dm\" value=\"%s\"/><data name=\"mxjgmw\" value=\"%s\"/></group>",
-            ++xh, inv.fplxdm, mxjgmw);
-    }
-    put(&out, "</body></business>");
+    Invoice inv = {0};
+    Buf list = {0}, mxjgmw = {0};
+    put(&list, "%s", "");
+    for (char *p = strchr(request, ';'); p; p = strchr(p + 1, ';'))
+        if (sscanf(p + 1, "%3[^,],%15[^,],%8[^,]", inv.fplxdm, inv.fpdm, inv.fphm) == 3)
+            put(&list, "%s%s,%s", *list.s ? ";" : "", inv.fpdm, inv.fphm);
+    confirmation(list.s, &mxjgmw);
+    put(&out, "<group xh=\"1\"><data name=\"fplx_dm\" value=\"%s\"/><data name=\"mxjgmw\" value=\"%s\"/></group>"
+              "</body></business>", inv.fplxdm, mxjgmw.s);
+    free(list.s);
+    free(mxjgmw.s);
     f = fopen(outsslPath, "w");
     if (f) {
         fputs(out.s, f);
