@@ -274,13 +274,11 @@ static const char *operate(const char *id, const char *in, int realtime, Buf *ou
         if (comma) {
             *comma = 0;
             confirmation(scqrbw, &expected);
-            *comma = ',';
         }
-        int valid = comma && strcmp(expected.s, scqrbw) == 0, count = 0;
+        /* expected is the list, a comma and the seal: compare the seals */
+        int valid = comma && strcmp(expected.s + (comma - scqrbw) + 1, comma + 1) == 0, count = 0;
         free(expected.s);
         Invoice *named[MAX_INVOICES];
-        if (valid)
-            *comma = 0;
         for (char *item = valid ? strtok(scqrbw, ";") : NULL; item && valid; item = strtok(NULL, ";"))
             valid = count < MAX_INVOICES && sscanf(item, "%31[^,],%15s", fpdm, fphm) == 2 &&
                     (named[count++] = find(fpdm, fphm)) != NULL;
