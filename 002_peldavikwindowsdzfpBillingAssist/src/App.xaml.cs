@@ -241,6 +241,7 @@ namespace peldavik.windows.dzfp.BillingAssistant
                     }
                     //检测注册表中是否启动了UAC权限控制
                     object value = key.GetValue("EnableLUA");
+                    key.Close();
                     if (value == null)
                     {
                         throw new Exception("未找到键EnableLUA!");

@@ -55,7 +55,7 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views
             if (userInfo != null)
             {
                 Usercode.Text = userInfo.Usercode;
-                passwordBox1.Password = userInfo.Password;
+                passwordBox1.Password = UnprotectPassword(userInfo.Password);
                 Rememberusername.IsChecked = userInfo.Rememberusercode;
                 RememberPassword.IsChecked = userInfo.RememberPassword;
                 isDefaultPassword = true;
@@ -281,7 +281,7 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views
                 uInfo.Rememberusercode = Rememberusername.IsChecked.Value;
                 if (RememberPassword.IsChecked.Value)
                 {
-                    uInfo.Password = password;
+                    uInfo.Password = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser));
                 }
                 uInfo.RememberPassword = RememberPassword.IsChecked.Value;
                 ConfigFileHelper.SaveConfig("userinfo.json", uInfo);
@@ -354,6 +354,22 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views
             catch (Exception ex)
             {
                 Trace.TraceError("Login OnLoginCommand:Message:" + ex.Message + " StackTrace:" + ex.StackTrace + " InnerException:" + ex.InnerException);
+                DialogManager.ShowMessageAsync(this,"提示", "登陆失败：" + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// 记住的密码只以当前 Windows 用户的 DPAPI 加密保存；解不开（未记住、旧文件或其他用户的文件）时为空
+        /// </summary>
+        static string UnprotectPassword(string savedPassword)
+        {
+            try
+            {
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(savedPassword), null, DataProtectionScope.CurrentUser));
+            }
+            catch (Exception)
+            {
+                return "";
             }
         }
 

@@ -61,6 +61,7 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views
                     //  为 开机不自启动
                     Key?.DeleteValue("SyvoLin", false);
                 }
+                Key?.Close();
             }
             catch (Exception ex)
             {
