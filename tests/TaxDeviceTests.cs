@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using EVNOLIO;
 using EVNOLIO.Print;
 using Microsoft.Win32;
@@ -200,5 +201,22 @@ public class TaxDeviceTests
         Assert.Throws<NeedReinvoiceException>(() => ExceptionFilter.CreateInstance().Filter(new Exception("发票已用完")));
         var other = new InvalidOperationException("发票不存在");
         Assert.Same(other, Assert.Throws<InvalidOperationException>(() => ExceptionFilter.CreateInstance().Filter(other)));
+    }
+
+    [Fact]
+    public void ExceptionFilterThatFailedToLoadLoadsOnTheNextCall()
+    {
+        string config = Path.Combine(Path.GetDirectoryName(typeof(ExceptionFilter).Assembly.Location), "config", "SpecialException.xml");
+        typeof(ExceptionFilter).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        File.Move(config, config + ".off");
+        try
+        {
+            Assert.ThrowsAny<IOException>(() => ExceptionFilter.CreateInstance());
+        }
+        finally
+        {
+            File.Move(config + ".off", config);
+        }
+        Assert.Throws<NeedReinvoiceException>(() => ExceptionFilter.CreateInstance().Filter(new Exception("发票已用完")));
     }
 }

@@ -83,10 +83,10 @@ namespace EVNOLIO
                 {
                     if (_instance == null)
                     {
-                        _instance = new ExceptionFilter();
-                        // If loading throws, _instance stays assigned with null lists, and later
-                        // calls then fail inside the match loops.
-                        _instance.loadConfig();
+                        // Published only once its lists are loaded; if loading throws, the next call tries again.
+                        ExceptionFilter instance = new ExceptionFilter();
+                        instance.loadConfig();
+                        _instance = instance;
                     }
                 }
             }
