@@ -38,17 +38,17 @@ namespace EVNOLIO
             System.Xml.XmlNodeList list = node.SelectNodes("group");
             for (int i = 0; i < count; i++)
             {
-                System.Xml.XmlNode node2 = list[i];
+                System.Xml.XmlNode group = list[i];
                 Dictionary<string, string> dictionary = new Dictionary<string, string>();
                 // Each field must be present in every group, since SelectSingleNode returns null
                 // for a missing child and InnerText then throws.
-                dictionary["fpdm"] = node2.SelectSingleNode("fpdm").InnerText;
-                dictionary["qshm"] = node2.SelectSingleNode("qshm").InnerText;
-                dictionary["zzhm"] = node2.SelectSingleNode("zzhm").InnerText;
-                dictionary["fpfs"] = node2.SelectSingleNode("fpfs").InnerText;
-                dictionary["syfs"] = node2.SelectSingleNode("syfs").InnerText;
-                dictionary["lgrq"] = node2.SelectSingleNode("lgrq").InnerText;
-                dictionary["lgry"] = node2.SelectSingleNode("lgry").InnerText;
+                dictionary["fpdm"] = group.SelectSingleNode("fpdm").InnerText;
+                dictionary["qshm"] = group.SelectSingleNode("qshm").InnerText;
+                dictionary["zzhm"] = group.SelectSingleNode("zzhm").InnerText;
+                dictionary["fpfs"] = group.SelectSingleNode("fpfs").InnerText;
+                dictionary["syfs"] = group.SelectSingleNode("syfs").InnerText;
+                dictionary["lgrq"] = group.SelectSingleNode("lgrq").InnerText;
+                dictionary["lgry"] = group.SelectSingleNode("lgry").InnerText;
                 gpxxcx.fpdxx.Add(dictionary);
             }
             return gpxxcx;

@@ -17,8 +17,7 @@ namespace EVNOLIO
             skpc.AddNode("fplxdm", fplxdm);
             skpc.Operate(triggerOperateFailed);
 
-            JKSJCX jksjcx = new JKSJCX();
-            return jksjcx;
+            return new JKSJCX();
         }
     }
 }

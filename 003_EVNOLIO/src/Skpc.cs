@@ -45,7 +45,7 @@ namespace EVNOLIO
     /// </summary>
     internal class Skpc
     {
-        private static OperateEventHandler h;
+        private static OperateEventHandler _skpcOperateFailed;
 
         [DllImport("NISEC_SKPC.dll", EntryPoint = "OperateDisk")]
         private static extern int OperateDisk(string xml, byte[] retXml);
@@ -56,8 +56,8 @@ namespace EVNOLIO
 
         public static event OperateEventHandler SkpcOperateFailed
         {
-            add { h = (OperateEventHandler)Delegate.Combine(h, value); }
-            remove { h = (OperateEventHandler)Delegate.Remove(h, value); }
+            add { _skpcOperateFailed = (OperateEventHandler)Delegate.Combine(_skpcOperateFailed, value); }
+            remove { _skpcOperateFailed = (OperateEventHandler)Delegate.Remove(_skpcOperateFailed, value); }
         }
         
         /// <summary>
@@ -165,10 +165,10 @@ namespace EVNOLIO
                         retException.Data["BusinessCode"] = retcodeNode.InnerText.Trim();
                         // The handler runs before the throw, and an exception thrown by a handler
                         // replaces retException.
-                        if (triggerOperateFailed && h != null)
+                        if (triggerOperateFailed && _skpcOperateFailed != null)
                         {
                             OperateEventArgs e = OperateEventArgs.MakeArgs(retcodeNode.InnerText.Trim(), retmsgNode.InnerText, retException);
-                            h(this, e);
+                            _skpcOperateFailed(this, e);
                         }
                         throw retException;
                     }

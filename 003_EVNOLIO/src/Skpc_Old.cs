@@ -16,7 +16,7 @@ namespace EVNOLIO
         /// Static, so every instance shares these handlers; they are raised only when Operate gives
         /// up.
         /// </summary>
-        private static OperateEventHandler g;
+        private static OperateEventHandler _skpcOperateFailed;
 
         [DllImport("yyskpc.dll", EntryPoint = "SetVerifyFlagX")]
         internal static extern int SetVerifyFlagX(int flag);
@@ -29,8 +29,8 @@ namespace EVNOLIO
 
         public static event OperateEventHandler SkpcOperateFailed
         {
-            add { g = (OperateEventHandler)Delegate.Combine(g, value); }
-            remove { g = (OperateEventHandler)Delegate.Remove(g, value); }
+            add { _skpcOperateFailed = (OperateEventHandler)Delegate.Combine(_skpcOperateFailed, value); }
+            remove { _skpcOperateFailed = (OperateEventHandler)Delegate.Remove(_skpcOperateFailed, value); }
         }
 
         /// <summary>
@@ -143,10 +143,10 @@ namespace EVNOLIO
                         // Handlers and catchers read BusinessCode trimmed, while the message is
                         // passed untrimmed.
                         retException.Data["BusinessCode"] = retcodeNode.InnerText.Trim();
-                        if (g != null)
+                        if (_skpcOperateFailed != null)
                         {
                             OperateEventArgs e = OperateEventArgs.MakeArgs(retcodeNode.InnerText.Trim(),retmsgNode.InnerText,retException);
-                            g(this, e);
+                            _skpcOperateFailed(this, e);
                         }
                         throw retException;
                     }

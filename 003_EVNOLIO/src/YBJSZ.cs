@@ -9,8 +9,7 @@ namespace EVNOLIO
             skpc.AddNode("top", top);
             // The device receives the left margin plus 6; left must parse as a double in the
             // current culture. For example "10" is sent as "16".
-            string left2 = (double.Parse(left) + 6).ToString();
-            skpc.AddNode("left", left2);
+            skpc.AddNode("left", (double.Parse(left) + 6).ToString());
             skpc.Operate();
         }
     }
