@@ -15,7 +15,7 @@ namespace peldavik.windows.dzfp.BWDBReader
             // Day count from 30 Dec 1899, fractional part is the time of day: 1 Jan 1900 noon
             // gives 2.5.
             TimeSpan span = value - new DateTime(1899, 12, 30, 0, 0, 0, 0);
-            return (double)span.TotalDays;
+            return span.TotalDays;
         }
 
         /// <summary>
@@ -58,7 +58,6 @@ namespace peldavik.windows.dzfp.BWDBReader
         private static int GetNativeDataSize(IntPtr ptr)
         {
             int IntLen = 0;
-            IntLen = 0;
             // Counts bytes up to the first zero byte; the memory must be zero-terminated or the
             // scan reads past it.
             while (Marshal.ReadByte(ptr, IntLen) > 0)
