@@ -143,15 +143,15 @@ namespace peldavik.windows.dzfp.BillingAssistant
         //向已经存在的开票助手发送消息  窗体存在不管是否被影藏 都可以接收到消息
         public void SendMessageToExistYYInvoice()
         {
-            IntPtr HWND_BROADCAST = FindWindow(null, Encoding.Unicode.GetBytes(MainWindowTitle));
-            if (HWND_BROADCAST == IntPtr.Zero)
+            IntPtr existWindowHandle = FindWindow(null, Encoding.Unicode.GetBytes(MainWindowTitle));
+            if (existWindowHandle == IntPtr.Zero)
             {
                 Trace.WriteLine("未能找到旧助手窗体句柄");
             }
             else
             {
                 //发送到开票助手  
-                PostMessage(HWND_BROADCAST, App.WM_APP, IntPtr.Zero, IntPtr.Zero);
+                PostMessage(existWindowHandle, App.WM_APP, IntPtr.Zero, IntPtr.Zero);
                 Trace.WriteLine("助手窗体已经启动，关闭本进程：" + Process.GetCurrentProcess().Id);
             }
             // Exit runs whether or not the window was found, so no caller of this method ever

@@ -44,7 +44,7 @@ namespace peldavik.windows.dzfp.BillingAssistant
             try
             {
                 string url = $"{AppConfigHelper.GetInstance().GetBaseUrl()}" +
-                             $"{@"/bd/privateapi/taxmech/autoupdate/bmbbh"}";
+                             "/bd/privateapi/taxmech/autoupdate/bmbbh";
                 string json = JsonConvert.SerializeObject(data);
 
                 CommonResponse<object> res = NetHelper.HttpWebRequestByPost<object>(url, json);

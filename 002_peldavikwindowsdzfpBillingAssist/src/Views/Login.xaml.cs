@@ -127,15 +127,11 @@ namespace peldavik.windows.dzfp.BillingAssistant.Views
 
         public static Version GetPublishedVersion()
         {
-            Version ret;
-
             if (!ApplicationDeployment.IsNetworkDeployed)
                 return Assembly.GetExecutingAssembly().GetName().Version;
 
             //获取发布版本
-            ret = ApplicationDeployment.CurrentDeployment.CurrentVersion;
-
-            return ret;
+            return ApplicationDeployment.CurrentDeployment.CurrentVersion;
         }
 
         private void passwordBox1_PasswordChanged(object sender, RoutedEventArgs e)
